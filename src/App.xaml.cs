@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace StoreLiveQuickInstaller
+{
+    public partial class App : Application
+    {
+    }
+}
