@@ -197,14 +197,17 @@ namespace StoreLiveQuickInstaller
         public static void ExtractWithSkipping(Stream zipStream, string destinationDirectory)
         {
             Directory.CreateDirectory(destinationDirectory);
+            var destinationRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destinationDirectory)) + Path.DirectorySeparatorChar;
             using var archive = new ZipArchive(zipStream, ZipArchiveMode.Read);
             foreach (var entry in archive.Entries)
             {
                 if (string.IsNullOrEmpty(entry.Name)) continue; // skip directories
                 if (ShouldSkip(entry.FullName)) continue;
 
-                // Create full path
-                var outPath = Path.Combine(destinationDirectory, entry.FullName);
+                // Create full path, which must stay inside the destination folder
+                var outPath = Path.GetFullPath(Path.Combine(destinationDirectory, entry.FullName));
+                if (!outPath.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
+                    throw new IOException($"Zip entry {entry.FullName} lies outside {destinationDirectory}.");
 
                 // Ensure parent directory exists
                 var parent = Path.GetDirectoryName(outPath);
