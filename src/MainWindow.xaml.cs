@@ -114,7 +114,7 @@ namespace StoreLiveQuickInstaller
                                 }
                             };
                             webDeploy.Start();
-                            webDeploy.WaitForExit(60000);
+                            webDeploy.WaitForExit();
 
                             UpdateWindow(DefaultProgressBarSize, 95, 5);
 
@@ -189,8 +189,11 @@ namespace StoreLiveQuickInstaller
         {
             if (response.Contains($"<name setting=\"Version\">"))
             {
-                m_CompletedList.Add(ip);
-                m_CompletedResponseList.Add(response);
+                lock (m_LockObject)
+                {
+                    m_CompletedList.Add(ip);
+                    m_CompletedResponseList.Add(response);
+                }
                 cts.Cancel();
             }
         }

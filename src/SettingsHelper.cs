@@ -46,7 +46,7 @@ namespace StoreLiveQuickInstaller
         {
             NameValueCollection DulNode = new NameValueCollection();
 
-            XmlTextReader reader = new XmlTextReader(XMLFileName);
+            using XmlTextReader reader = new XmlTextReader(XMLFileName);
             reader.XmlResolver = null;
             reader.WhitespaceHandling = WhitespaceHandling.None;
             reader.Read();//skip root node!
