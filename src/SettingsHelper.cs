@@ -14,7 +14,7 @@ namespace StoreLiveQuickInstaller
         {
             try
             {
-                if (System.IO.File.Exists(@"C:\ProgramData\StoreLIVE!\StoreLive! Manager\PosBeUpdateSettings.xml") == true)
+                if (System.IO.File.Exists(@"C:\ProgramData\StoreLIVE!\StoreLive! Manager\PosBeUpdateSettings.xml"))
                 {
                     //if a filename and extension is found then check the file. 
                     m_Settings = Readxml(@"C:\ProgramData\StoreLIVE!\StoreLive! Manager\PosBeUpdateSettings.xml");
@@ -28,7 +28,7 @@ namespace StoreLiveQuickInstaller
             string value = string.Empty;
             for (int Index = 0; Index < m_Settings.Count; Index++)
             {
-                if (m_Settings.GetKey(Index).ToString() == settingname.ToString())
+                if (m_Settings.GetKey(Index).ToString() == settingname)
                 {
                     value = m_Settings.Get(Index);
                 }
@@ -44,7 +44,7 @@ namespace StoreLiveQuickInstaller
 
         public NameValueCollection Readxml(string XMLFileName)
         {
-            NameValueCollection DulNode = new NameValueCollection();
+            NameValueCollection settings = new NameValueCollection();
 
             using XmlTextReader reader = new XmlTextReader(XMLFileName);
             reader.XmlResolver = null;
@@ -58,16 +58,16 @@ namespace StoreLiveQuickInstaller
                 if (!reader.IsStartElement())
                     break;
 
-                string strCdText = reader.GetAttribute("setting");
+                string settingName = reader.GetAttribute("setting");
                 reader.Read();
                
-                string strMsgType = reader.ReadElementString("value");
-                DulNode.Add(strCdText, strMsgType);
+                string settingValue = reader.ReadElementString("value");
+                settings.Add(settingName, settingValue);
             }
             
 
             reader.Close();
-            return DulNode;
+            return settings;
         }
 
         public void Writexml(NameValueCollection Settings, string XMLFileName, string startElement)
