@@ -1,10 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.IO.IsolatedStorage;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -86,8 +84,8 @@ namespace StoreLiveQuickInstaller
                         lbStatus.Content = "Downloading Installer";
                         Log("Downloading installer.");
 
-                        string response = m_CompletedResponseList[0].ToString();
-                        string version = response.Substring((response.IndexOf("<value>") + 7), (response.IndexOf("</value>") - response.IndexOf("<value>") - 7)).ToString();
+                        string response = m_CompletedResponseList[0];
+                        string version = response.Substring((response.IndexOf("<value>") + 7), (response.IndexOf("</value>") - response.IndexOf("<value>") - 7));
 
                         try
                         {
@@ -95,8 +93,8 @@ namespace StoreLiveQuickInstaller
 
                             zip.Seek(0, SeekOrigin.Begin);
 
-                            Directory.CreateDirectory($@"C:\ProgramData\StoreLIVE!\");
-                            Directory.CreateDirectory($@"C:\ProgramData\StoreLIVE!\StoreLive! Manager");
+                            Directory.CreateDirectory(@"C:\ProgramData\StoreLIVE!\");
+                            Directory.CreateDirectory(@"C:\ProgramData\StoreLIVE!\StoreLive! Manager");
 		                    ExtractWithSkipping(zip, @"C:\ProgramData\StoreLIVE!\StoreLive! Manager\");
 
                             UpdateWindow(DefaultProgressBarSize, 90, 5);
@@ -187,7 +185,7 @@ namespace StoreLiveQuickInstaller
 
         private void HtmlReadComplete(string response, string ip, CancellationTokenSource cts)
         {
-            if (response.Contains($"<name setting=\"Version\">"))
+            if (response.Contains("<name setting=\"Version\">"))
             {
                 lock (m_LockObject)
                 {
@@ -251,7 +249,7 @@ namespace StoreLiveQuickInstaller
 
                 gridMain.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
                 lbStatus.VerticalAlignment = VerticalAlignment.Center;
-                lbStatus.Content = $"Server Not Found - Enter StoreLIVE Server IP:";
+                lbStatus.Content = "Server Not Found - Enter StoreLIVE Server IP:";
 
                 Log("Server not found.");
 
@@ -282,8 +280,7 @@ namespace StoreLiveQuickInstaller
         {
             DateTime Start = DateTime.Now;
             string ip = string.Empty;
-            System.Net.IPHostEntry host;
-            host = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
 
             if (host.AddressList.Length > 0)
             {
