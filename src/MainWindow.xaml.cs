@@ -22,7 +22,7 @@ namespace StoreLiveQuickInstaller
         private int m_PrevBarValue;
         private bool m_CheckingIPs;
         private bool m_RanInstaller;
-        private readonly HttpClient m_client;
+        private readonly HttpClient m_Client;
         private readonly List<string> m_CompletedList;
         private readonly List<string> m_CompletedResponseList;
         private readonly DispatcherTimer m_ProgressBarTimer;
@@ -52,7 +52,7 @@ namespace StoreLiveQuickInstaller
                 }
             };
 
-            m_client = new HttpClient(socketsHttpHandler) { Timeout = TimeSpan.FromSeconds(30) };
+            m_Client = new HttpClient(socketsHttpHandler) { Timeout = TimeSpan.FromSeconds(30) };
 
             m_CompletedList = [];
             m_CompletedResponseList = [];
@@ -89,7 +89,7 @@ namespace StoreLiveQuickInstaller
 
                         try
                         {
-                            var zip = new MemoryStream(await m_client.GetByteArrayAsync($"http://{m_CompletedList[0]}/StoreLiveUpdate/{version}.zip"));
+                            var zip = new MemoryStream(await m_Client.GetByteArrayAsync($"http://{m_CompletedList[0]}/StoreLiveUpdate/{version}.zip"));
 
                             zip.Seek(0, SeekOrigin.Begin);
 
@@ -102,7 +102,7 @@ namespace StoreLiveQuickInstaller
                             lbStatus.Content = "Running Installer";
                             Log("Running installer.");
 
-                            Process webDeploy = new Process
+                            Process installerProcess = new Process
                             {
                                 StartInfo = {
                                     FileName = "msiexec.exe",
@@ -111,8 +111,8 @@ namespace StoreLiveQuickInstaller
                                     Verb = "runas"
                                 }
                             };
-                            webDeploy.Start();
-                            webDeploy.WaitForExit();
+                            installerProcess.Start();
+                            installerProcess.WaitForExit();
 
                             UpdateWindow(DefaultProgressBarSize, 95, 5);
 
@@ -183,7 +183,7 @@ namespace StoreLiveQuickInstaller
             });
         }
 
-        private void HtmlReadComplete(string response, string ip, CancellationTokenSource cts)
+        private void UpdateXmlReadComplete(string response, string ip, CancellationTokenSource cts)
         {
             if (response.Contains("<name setting=\"Version\">"))
             {
@@ -260,7 +260,7 @@ namespace StoreLiveQuickInstaller
             });
         }
 
-        private void IncrementThreadCount()
+        private void IncrementCompletedThreadCount()
         {
             lock (m_LockObject)
             {
@@ -279,16 +279,16 @@ namespace StoreLiveQuickInstaller
         private void FindServer()
         {
             DateTime Start = DateTime.Now;
-            string ip = string.Empty;
+            string subnetPrefix = string.Empty;
             IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
 
             if (host.AddressList.Length > 0)
             {
-                foreach (IPAddress ip2 in host.AddressList)
+                foreach (IPAddress address in host.AddressList)
                 {
-                    if (ip2.AddressFamily == AddressFamily.InterNetwork)
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        ip = ip2.ToString().Substring(0, ip2.ToString().LastIndexOf('.') + 1);
+                        subnetPrefix = address.ToString().Substring(0, address.ToString().LastIndexOf('.') + 1);
                     }
                 }
             }
@@ -296,17 +296,17 @@ namespace StoreLiveQuickInstaller
             CancellationTokenSource tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             m_ThreadCount = MAX_IP;
 
-            List<Task> taskarray = new List<Task>();
+            List<Task> tasks = new List<Task>();
             for (int i = 0; i < MAX_IP; i++)
             {
                 if (tokenSource.IsCancellationRequested)
                 {
                     break;
                 }
-                taskarray.Add(CheckforServer(ip + i.ToString(), tokenSource));
+                tasks.Add(CheckforServer(subnetPrefix + i.ToString(), tokenSource));
             }
 
-            Task.WhenAll(taskarray).GetAwaiter().GetResult();
+            Task.WhenAll(tasks).GetAwaiter().GetResult();
             if ((m_CompletedList == null) || (m_CompletedList.Count == 0))
             {
                 DisplayServerNotFound();
@@ -319,22 +319,22 @@ namespace StoreLiveQuickInstaller
         {
             if (cts.IsCancellationRequested)
             {
-                IncrementThreadCount();
+                IncrementCompletedThreadCount();
                 return;
             }
 
             try
             {
-                var str = await m_client.GetStringAsync($"http://{ip}/StoreLiveUpdate/update.xml", cts.Token);
+                var updateXml = await m_Client.GetStringAsync($"http://{ip}/StoreLiveUpdate/update.xml", cts.Token);
                 Log($"{ip}: Success");
-                IncrementThreadCount();
-                HtmlReadComplete(str, ip, cts);
+                IncrementCompletedThreadCount();
+                UpdateXmlReadComplete(updateXml, ip, cts);
                 await CheckforCompleteAsync();
 
             }
             catch (TaskCanceledException)
             {
-                IncrementThreadCount();
+                IncrementCompletedThreadCount();
 
             }
             catch (Exception ex)
@@ -343,7 +343,7 @@ namespace StoreLiveQuickInstaller
                 {
                     Log($"{ip}: Failed with message {ex.Message}");
                 }
-                IncrementThreadCount();
+                IncrementCompletedThreadCount();
             }
 
             if (!cts.IsCancellationRequested)
